@@ -1,7 +1,6 @@
 using TELTATRO.Common;
 using TELTATRO.Common.Logging;
 using TELTATRO.Common.OtherExtensions;
-using TELTATRO.Common.OtherExtensions.ExceptionExtensions;
 using TELTATRO.Common.Repositories.Exceptions;
 using TELTATRO.Common.Tenancy;
 using TELTATRO.Tenancy.DataAccess.Queries;

@@ -5,7 +5,7 @@ namespace Microsoft.CodeAnalysis
     /// instead of referenced.
     /// </summary>
     [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Struct | global::System.AttributeTargets.Interface | global::System.AttributeTargets.Enum | global::System.AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
-    internal sealed class EmbeddedAttribute : global::System.Attribute
+    internal sealed partial class EmbeddedAttribute : global::System.Attribute
     {
     }
 }
