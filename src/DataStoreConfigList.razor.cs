@@ -105,6 +105,7 @@ namespace TELTATRO.Tenancy.UI.Components
             {
                 SetComponentMessage(exception.GetBestRelevantMessage(true), true);
                 ErrorLogger.AddToErrorLog(exception, LogMetaData.Create("", "", $"{nameof(ReloadAsync)}: {TenantCode}"));
+                StateHasChanged();
             }
         }
 

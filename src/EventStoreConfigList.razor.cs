@@ -289,6 +289,7 @@ namespace TELTATRO.Tenancy.UI.Components
             {
                 SetComponentMessage(ex.GetBestRelevantMessage(true), true);
                 ErrorLogger.AddToErrorLog(ex, LogMetaData.Create("", "", new[] { "ReloadAsync: " + TenantCode }));
+                StateHasChanged();
             }
         }
 

@@ -217,6 +217,8 @@ public class TenantDetailView : ComponentBase
     {
         try
         {
+            // A banner from an earlier failed attempt is cleared.
+            errorMessage = string.Empty;
             // Setting Code turns IsCreateMode off. createCompleted also stops the create editor
             // from coming back, so the detail view and config lists render for the new tenant.
             Code = newTenantCode;
@@ -247,6 +249,12 @@ public class TenantDetailView : ComponentBase
         {
             // The editor is closed before reloading, so the refreshed read-only rows show even if
             // the reload fails and the banner appears.
+            // An edit's save clears an earlier banner. In create mode HandleTenantCreated has
+            // already cleared it, and may have set a new one.
+            if (editingTenant)
+            {
+                errorMessage = string.Empty;
+            }
             editingTenant = false;
             await LoadTenantData();
         }

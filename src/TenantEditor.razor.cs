@@ -175,7 +175,7 @@ public class TenantEditor: ComponentBase
                 if (!string.IsNullOrEmpty(Code))
                 {
                     // Load existing tenant data
-                    var existingTenant = allTenants.FirstOrDefault(t => t.Code == Code);
+                    var existingTenant = allTenants.FirstOrDefault(t => string.Equals(t.Code, Code, StringComparison.OrdinalIgnoreCase));
                     if (existingTenant != null)
                     {
                         tenantRequest = new UpsertTenantRequest
@@ -187,7 +187,7 @@ public class TenantEditor: ComponentBase
                             License = existingTenant.License
                         };
 
-                        var parentTenant = await TenantQueryClient.GetParentTenant(Code);
+                        var parentTenant = await TenantQueryClient.GetParentTenant(existingTenant.Code);
                         selectedParentCode = parentTenant?.Code;
                     }
                     else

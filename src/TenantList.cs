@@ -58,14 +58,16 @@ namespace TELTATRO.Tenancy.UI.Components
                 return;
             }
 
-            if (!canManage)
+            // A failed first load falls through to the error alert below instead.
+            if (!canManage && string.IsNullOrEmpty(errorMessage))
             {
                 builder.AddMarkupContent(1, "<div class=\"alert alert-warning mt-3\"><h4>Not Supported</h4>\n        <p>Tenant management is not supported for the current TenantRepositoryConfiguration.</p></div>");
                 return;
             }
 
-            // Reached when management is allowed but no tenant array has been set.
-            if (tenants == null)
+            // Reached when management is allowed but no tenant array has been set and no error is
+            // stored.
+            if (tenants == null && string.IsNullOrEmpty(errorMessage))
             {
                 builder.AddMarkupContent(2, "<p>Loading tenants...</p>");
                 return;

@@ -1,5 +1,9 @@
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using Stubs;
+using TELTATRO.Common.Tenancy;
+using TELTATRO.Tenancy.DataAccess.Commands;
+using TELTATRO.Tenancy.DataAccess.Queries;
 using TELTATRO.Tenancy.UI.Components;
 using Xunit;
 
@@ -143,5 +147,41 @@ public class RuleTests : TenancyTestContext
         Assert.Contains("Tenant 'NOPE' does not exist.", dataStores.Find(".alert-danger").TextContent);
         Assert.Contains("Tenant 'NOPE' does not exist.", eventStores.Find(".alert-danger").TextContent);
         Assert.Equal(2, Logger.Exceptions.Count);
+    }
+
+    [Theory]
+    [InlineData(typeof(ITenantManagement))]
+    [InlineData(typeof(ITenantQueries))]
+    public void TenantList_AFailedFirstLoadShowsItsError(Type failingClient)
+    {
+        Services.AddSingleton(failingClient, new UnreachableServer());
+
+        var cut = Render<TenantList>();
+
+        Assert.Contains("Server unreachable.", cut.Find(".alert-danger").TextContent);
+        Assert.DoesNotContain("Not Supported", cut.Markup);
+        Assert.DoesNotContain("Loading", cut.Markup);
+    }
+
+    [Fact]
+    public async Task DataStoreList_AFailedReloadShowsItsError()
+    {
+        await AddTenant("A", "Alpha");
+        var cut = Render<DataStoreConfigList>(parameters => parameters.Add(list => list.TenantCode, "A"));
+        cut.Render(parameters => parameters.Add(list => list.TenantCode, "NOPE"));
+
+        await cut.InvokeAsync(() => cut.Instance.ReloadAsync());
+
+        Assert.Contains("Tenant 'NOPE' does not exist.", cut.Find(".alert-danger").TextContent);
+    }
+
+    /// <summary>Every call fails, as when the tenancy server can't be reached.</summary>
+    private class UnreachableServer : ITenantManagement, ITenantQueries
+    {
+        public Task<bool> CanManage() => throw new InvalidOperationException("Server unreachable.");
+        public Task CopyTenant(string sourceTenantCode, string newTenantCode, string newTenantName) => throw new InvalidOperationException("Server unreachable.");
+        public Task<Tenant?> GetByCode(string tenantCode) => throw new InvalidOperationException("Server unreachable.");
+        public Task<Tenant?> GetParentTenant(string tenantCode) => throw new InvalidOperationException("Server unreachable.");
+        public Task<Tenant[]> GetActiveTenants() => throw new InvalidOperationException("Server unreachable.");
     }
 }
